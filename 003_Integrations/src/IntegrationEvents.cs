@@ -1,0 +1,18 @@
+namespace Integrations;
+
+/// <summary>
+/// Same strings as IntegrationActions; a change to one must be made in both or lookups by event
+/// name stop matching.
+/// </summary>
+public static class IntegrationEvents
+{
+    public const string UserChangePassword = "ADSSP.USER.PASSWORD.UPDATE";
+    public const string UserResetPassword = "ADSSP.USER.PASSWORD.RESET";
+    public const string UserUpdateProfile = "ADSSP.USER.PROFILE.UPDATE";
+    public const string UserAccountUnlock = "ADSSP.USER.ACCOUNT.UNLOCK";
+    public const string UserNewEnrollment = "ADSSP.USER.ENROLLMENT.NEW";
+    public const string UserUpdateEnrollment = "ADSSP.USER.ENROLLMENT.UPDATE";
+    public const string CreateObject = "ADSSP.OBJECT.CREATE";
+    public const string UpdateObject = "ADSSP.OBJECT.UPDATE";
+    public const string DeleteObject = "ADSSP.OBJECT.DELETE";
+}
