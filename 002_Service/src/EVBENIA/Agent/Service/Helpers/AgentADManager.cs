@@ -22,19 +22,19 @@ namespace EVBENIA.Agent.Service.Helpers
     public class AgentADManager
     {
         #region AD manager Private building blocks for connectivity
-        private DataAccessLayer _dal;
+        protected DataAccessLayer _dal;
 
-        private string _adServer { get; set; }
-        private string _adAdmin { get; set; }
-        private string _adPassword { get; set; }
-        private string _rootOUDN { get; set; }
-        private bool _isSSL { get; set; }
-        private string _syncGroupDN { get; set; }
-        private EntityConfDetailsModel _entityDetails { get; set; }
-        private AuthenticationTypes _authType { get; set; }
+        protected string _adServer { get; set; }
+        protected string _adAdmin { get; set; }
+        protected string _adPassword { get; set; }
+        protected string _rootOUDN { get; set; }
+        protected bool _isSSL { get; set; }
+        protected string _syncGroupDN { get; set; }
+        protected EntityConfDetailsModel _entityDetails { get; set; }
+        protected AuthenticationTypes _authType { get; set; }
 
         public string Error { get; set; }
-        private string ErrorAD
+        protected string ErrorAD
         {
             get
             {
@@ -42,8 +42,8 @@ namespace EVBENIA.Agent.Service.Helpers
             }
         }
 
-        private const string LDAP = "LDAP://";
-        private const string DistinguishedName = "distinguishedName";
+        protected const string LDAP = "LDAP://";
+        protected const string DistinguishedName = "distinguishedName";
         public const string Name = "name";
         public const string Description = "description";
         public const string ObjectClass = "objectClass";
@@ -51,7 +51,7 @@ namespace EVBENIA.Agent.Service.Helpers
         public const string Mail = "mail";
         public const string Upn = "userPrincipalName";
 
-        private const int MAX_CHARS_FOR_SAM = 20;
+        protected const int MAX_CHARS_FOR_SAM = 20;
 
         #endregion
 
@@ -63,7 +63,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="szRootOUDn">RootOU in which when this DC is changed the sync group will be lost</param>
         /// <param name="szADAdmin">Admin user</param>
         /// <param name="szADPassword">Admin password</param>
-        private void InitADManager(string szADServer, string szRootOUDn, string szADAdmin, string szADPassword)
+        protected void InitADManager(string szADServer, string szRootOUDn, string szADAdmin, string szADPassword)
         {
             _adServer = szADServer;
             _adAdmin = szADAdmin;
@@ -212,7 +212,7 @@ namespace EVBENIA.Agent.Service.Helpers
             return !string.IsNullOrEmpty(_adServer);
         }
 
-        private bool Connect(string dc = "")
+        protected bool Connect(string dc = "")
         {
             var isSuccess = false;
             try
@@ -233,7 +233,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="type">The AD object type</param>
         /// <returns></returns>
-        private bool IsUser(string type)
+        protected bool IsUser(string type)
         {
             if (StringHelpers.CISComparison("User", type))
             {
@@ -248,7 +248,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="type">The AD object type</param>
         /// <returns></returns>
-        private bool IsGroup(string type)
+        protected bool IsGroup(string type)
         {
             if (StringHelpers.CISComparison("Group", type))
             {
@@ -263,7 +263,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="type">The AD object type</param>
         /// <returns></returns>
-        private bool IsContact(string type)
+        protected bool IsContact(string type)
         {
             if (StringHelpers.CISComparison("Contact", type))
             {
@@ -278,7 +278,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="groupType">The AD group type</param>
         /// <returns></returns>
-        private ADS_GROUP_TYPE_ENUM GetGroupType(string groupType)
+        protected ADS_GROUP_TYPE_ENUM GetGroupType(string groupType)
         {
             ADS_GROUP_TYPE_ENUM nGroupType = ADS_GROUP_TYPE_ENUM.ADS_GROUP_TYPE_UNIVERSAL_GROUP | ADS_GROUP_TYPE_ENUM.ADS_GROUP_TYPE_SECURITY_ENABLED;
             try
@@ -304,7 +304,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// Gets the current domain DN
         /// </summary>
         /// <returns>The target domain DN</returns>
-        private string GetADDomainDN()
+        protected string GetADDomainDN()
         {
             string szDomainDN = string.Empty;
 
@@ -326,7 +326,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="szDomainController">The domain controller from which the domain DN will be retrieved</param>
         /// <returns>The target domain DN</returns>
-        private string GetADDomainDN(string szDomainController)
+        protected string GetADDomainDN(string szDomainController)
         {
             string szDomainDN = string.Empty;
 
@@ -348,7 +348,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="dn">The user's DN</param>
         /// <returns>True if changes were made correctly</returns>
-        private bool SetDefaultUserAccount(string dn)
+        protected bool SetDefaultUserAccount(string dn)
         {
             var returnValue = false;
 
@@ -452,7 +452,7 @@ namespace EVBENIA.Agent.Service.Helpers
 
         #region Builder
 
-        private DirectoryEntry BuildDirectoryEntry(ConnectivityDto connInfo)
+        protected DirectoryEntry BuildDirectoryEntry(ConnectivityDto connInfo)
         {
             var isSsl = connInfo.IsSSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
                             AuthenticationTypes.ReadonlyServer | AuthenticationTypes.Signing | AuthenticationTypes.Sealing | AuthenticationTypes.Secure;
@@ -465,7 +465,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="DN">DN of the AD object</param>
         ///<param name="isRootDirectory">indicate if the required directory is rootDirectory</param>
-        private DirectoryEntry BuildDirectoryEntry(string DN = "", bool isRootDirectory = false)
+        protected DirectoryEntry BuildDirectoryEntry(string DN = "", bool isRootDirectory = false)
         {
             // Every entry here uses the server, credentials and bind flags chosen at construction.
             return new DirectoryEntry(ADHelpers.FormatObjectPath(_adServer, DN, isRootDirectory), _adAdmin,
@@ -480,7 +480,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="szADAdmin">ADS admin username</param>
         /// <param name="szADPassword">ADS admin password</param>
         /// <returns></returns>
-        private DirectoryEntry BuildDirectoryEntry(string szDN, string szADServer, string szADAdmin,
+        protected DirectoryEntry BuildDirectoryEntry(string szDN, string szADServer, string szADAdmin,
             string szADPassword)
         {
             DirectoryEntry de = null;
@@ -524,7 +524,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="szDN">The DN that will be formatted</param>
         /// <param name="szServer">The server name that will be used in formatting the object path</param>
         /// <returns>The formatted object path</returns>
-        private string FormatObjPath(string szDN, string szServer)
+        protected string FormatObjPath(string szDN, string szServer)
         {
             var adEntryStr = LDAP + szServer + "/" + szDN;
             return adEntryStr;
@@ -537,7 +537,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="value">The value to escape</param>
         /// <returns>The escaped value</returns>
-        private static string EscapeLdapFilterValue(string value)
+        protected static string EscapeLdapFilterValue(string value)
         {
             if (string.IsNullOrEmpty(value))
             {
@@ -555,7 +555,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="property">The property whose value will be retrieved</param>
         /// <param name="result">The search result</param>
         /// <returns></returns>
-        private string GetPropertyValue(string property, SearchResult result)
+        protected string GetPropertyValue(string property, SearchResult result)
         {
             var value = "";
 
@@ -588,7 +588,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <returns>
         /// True if the AD object exist
         /// </returns>
-        private bool CheckObjectExists(string objectDN, string objectType = "organizationalUnit")
+        protected bool CheckObjectExists(string objectDN, string objectType = "organizationalUnit")
         {
             var objectExists = false;
             try
@@ -618,7 +618,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <returns>
         /// True if the  exist
         /// </returns>
-        private bool CheckDNExists(string dn)
+        protected bool CheckDNExists(string dn)
         {
             // Building a DirectoryEntry does not contact the server and never returns null here,
             // so this is true for any DN.
@@ -638,7 +638,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="szObjectName">The name of the AD object that is being checked for existence</param>
         /// <param name="szOUDn">The OU's DN in which the check will be conducted</param>
         /// <returns></returns>
-        private bool CheckObjectExists(objectClass objectCls, string szObjectName, string szOUDn)
+        protected bool CheckObjectExists(objectClass objectCls, string szObjectName, string szOUDn)
         {
             var szFilter = string.Empty;
 
@@ -713,7 +713,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="szKeyAttributeValue">The key attribute value that will be used to check if the AD object exists</param>
         /// <param name="szObjectType">The AD object TypeDTO</param>
         /// <returns>The DirectoryEntry object of the AD object</returns>
-        private DirectoryEntry CheckObjectExists(string Server, string DomainName,
+        protected DirectoryEntry CheckObjectExists(string Server, string DomainName,
            string Adminuser, string Adminpassword, string szKeyAttributeName, string szKeyAttributeValue,
             string szObjectType)
         {
@@ -764,7 +764,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="sr">The search result</param>
         /// <param name="szProperty">The property of which the value will be retrieved</param>
         /// <returns></returns>
-        private string GetSRPropertyStr(SearchResult sr, string szProperty)
+        protected string GetSRPropertyStr(SearchResult sr, string szProperty)
         {
             var szValue = string.Empty;
 
@@ -796,7 +796,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="sr">The search result</param>
         /// <param name="szProperty">The property of which the value will be retrieved</param>
         /// <returns></returns>
-        private long GetSRPropertyLong(SearchResult sr, string szProperty)
+        protected long GetSRPropertyLong(SearchResult sr, string szProperty)
         {
             long lValue = 0;
 
@@ -823,7 +823,7 @@ namespace EVBENIA.Agent.Service.Helpers
             return lValue;
         }
 
-        private static DateTime? GetSRPropertyDateTime(SearchResult sr, string propName)
+        protected static DateTime? GetSRPropertyDateTime(SearchResult sr, string propName)
         {
             try
             {
@@ -849,7 +849,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="type">The group TypeDTO returned from the AD</param>
         /// <returns>The simple group TypeDTO</returns>
-        private string GroupDetailedType(string type)
+        protected string GroupDetailedType(string type)
         {
             type = (string.IsNullOrEmpty(type)) ? "" : type;
             var simpleType = "Group";
@@ -874,7 +874,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="e">The exception</param>
         /// <returns>The exception's message string</returns>
-        private string GetExceptionMessage(Exception e)
+        protected string GetExceptionMessage(Exception e)
         {
             string szException = "";
 
@@ -892,7 +892,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="entry">Directory entry object from which to retrive the attribute value.</param>
         /// <param name="attr">Attribute name to be retrived e.g msDS-User-Account-Control-Computed</param>
         /// <returns>Value of the attribute, -1 if not found.</returns>
-        private long GetInt64(DirectoryEntry entry, string attr)
+        protected long GetInt64(DirectoryEntry entry, string attr)
         {
             // A base-scope search on the entry itself, with an "(attr=*)" filter and only that
             // attribute loaded, so computed attributes come back.
@@ -937,7 +937,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// Calculates the time zone tick difference between UTC and DateTime.Now
         /// </summary>
         /// <returns>Number of ticks</returns>
-        private long GetTimeZoneTickDifference()
+        protected long GetTimeZoneTickDifference()
         {
             // The gap between UTC and local time in ticks plus one second (10,000,000 ticks),
             // returned as a positive number. Example: UTC+2 gives -2h + 1s, returned as 1h59m59s.
@@ -954,7 +954,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </summary>
         /// <param name="adsLargeInteger">System.__ComObject</param>
         /// <returns>Int64</returns>
-        private Int64 ConvertADSLargeIntegerToInt64(object adsLargeInteger)
+        protected Int64 ConvertADSLargeIntegerToInt64(object adsLargeInteger)
         {
             int highPart = (int)adsLargeInteger.GetType().InvokeMember(
                     "HighPart",

@@ -1,0 +1,6 @@
+namespace EVBENIA.Contracts.Dtos.AD;
+
+public class ADAccountExpiryDateInputDto
+{
+    public string ObjectDn { get; set; }
+}

@@ -1,0 +1,11 @@
+using EVBENIA.Contracts.Dtos.Shared;
+
+namespace EVBENIA.Contracts.Dtos.EnrolledUsers;
+
+public class AdUserDetailDto
+{
+}
+
+public class AdUserDetailOutDto : StatusDto
+{
+}

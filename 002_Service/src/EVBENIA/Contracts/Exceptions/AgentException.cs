@@ -1,0 +1,8 @@
+namespace EVBENIA.Contracts.Exceptions;
+
+public class AgentException : Exception
+{
+    public AgentException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EVBENIA.Data.Entities;
+
+[Table("tblintegrationssourcetargetmapping")]
+public class tblIntegrationSourceTargetMapping
+{
+    public int Id { get; set; }
+    public int WebhookId { get; set; }
+    public int EventId { get; set; }
+    public int FieldId { get; set; }
+    public tblIntegrationEventField Field { get; set; } = null!;
+    public string TargetFieldName { get; set; } = "";
+}
