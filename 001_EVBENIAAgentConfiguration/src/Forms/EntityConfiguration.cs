@@ -78,9 +78,9 @@ public class EntityConfiguration : UserControl
 
     /// <summary>
     /// Decodes the token and connects with it as the utility; once the hub accepts it, the entity
-    /// and the token are stored for the service.
+    /// and the token are stored for the service. Each action gives the error it showed, or null.
     /// </summary>
-    internal async Task ConnectEntity()
+    internal async Task<string> ConnectEntity()
     {
         UtilityHelper.SetIcon(pbEntity, isInit: true);
         string error = null;
@@ -132,12 +132,13 @@ public class EntityConfiguration : UserControl
 
         ShowResult(pbEntity, lblEntityError, error, "Connected.");
         AuditLogHelper.CommitLog("ConnectEntity", error == null);
+        return error;
     }
 
     /// <summary>
     /// Green when a search with these credentials answers on one of the domain controllers.
     /// </summary>
-    internal async Task TestDCSettings()
+    internal async Task<string> TestDCSettings()
     {
         UtilityHelper.SetIcon(pbDC, isInit: true);
         string error = null;
@@ -174,12 +175,13 @@ public class EntityConfiguration : UserControl
 
         ShowResult(pbDC, lblDCError, error, "Connection successful.");
         AuditLogHelper.CommitLog("TestDCSettings", error == null);
+        return error;
     }
 
     /// <summary>
     /// Stores the settings with the connected entity.
     /// </summary>
-    internal async Task SaveDCSettings()
+    internal async Task<string> SaveDCSettings()
     {
         UtilityHelper.SetIcon(pbDC, isInit: true);
         string error = null;
@@ -203,6 +205,7 @@ public class EntityConfiguration : UserControl
 
         ShowResult(pbDC, lblDCError, error, "Saved.");
         AuditLogHelper.CommitLog("SaveDCSettings", error == null);
+        return error;
     }
 
     /// <summary>
