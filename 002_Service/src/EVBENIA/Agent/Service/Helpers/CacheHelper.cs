@@ -15,10 +15,10 @@ namespace EVBENIA.Agent.Service.Helpers
         public static void SetCache(string key, object obj)
         {
             var cacheManager = MemoryCache.Default;
-            // The sliding window works out to one day, so an entry drops after a day without reads
-            // or a month after it was set, whichever comes first.
+            // The sliding window works out to one day, so an entry drops after a day without reads.
+            // MemoryCache takes no absolute expiration beside a sliding one.
             var expiration = DateTime.Now.AddDays(1) - DateTime.Now;
-            cacheManager.Set(key, obj, new CacheItemPolicy { AbsoluteExpiration = DateTime.Now.AddMonths(1), SlidingExpiration = expiration });
+            cacheManager.Set(key, obj, new CacheItemPolicy { SlidingExpiration = expiration });
         }
 
         public static void ClearCache(string key)
