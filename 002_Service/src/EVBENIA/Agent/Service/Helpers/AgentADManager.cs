@@ -185,6 +185,7 @@ namespace EVBENIA.Agent.Service.Helpers
                     using (var searcher = new DirectorySearcher(directoryEntry))
                     {
                         searcher.Filter = "(objectclass=*)";
+                        searcher.SearchScope = SearchScope.Base;
                         var rs = searcher.FindOne();
 
                         if (rs != null)
@@ -218,9 +219,9 @@ namespace EVBENIA.Agent.Service.Helpers
             try
             {
                 using var rootEntry = BuildDirectoryEntry(dc);
-                // Reading NativeObject forces the actual bind; creating a DirectoryEntry alone
+                // Reading Name forces the actual bind; creating a DirectoryEntry alone
                 // does not contact the server.
-                var nativeObject = rootEntry.NativeObject;
+                var name = rootEntry.Name;
                 isSuccess = true;
             }
             catch (Exception)
@@ -310,7 +311,7 @@ namespace EVBENIA.Agent.Service.Helpers
 
             try
             {
-                using var rootEntry = BuildDirectoryEntry("RootDSE");
+                using var rootEntry = BuildDirectoryEntry();
                 szDomainDN = rootEntry.Properties["DefaultNamingContext"].Value.ToString();
             }
             catch (Exception)
@@ -356,7 +357,7 @@ namespace EVBENIA.Agent.Service.Helpers
             using (var de = BuildDirectoryEntry(dn))
             {
                 // 66048 is 0x10200: NORMAL_ACCOUNT (0x200) plus DONT_EXPIRE_PASSWORD (0x10000).
-                de.Properties["userAccountControl"].Value = 66048;
+                de.Properties["userAccountControl"].Value = "66048";
 
                 de.CommitChanges();
                 returnValue = true;
@@ -430,9 +431,8 @@ namespace EVBENIA.Agent.Service.Helpers
             // Matches users, groups and contacts together, so a name held by any of them counts as
             // taken. The value is escaped, but propertyName goes in unescaped.
             var filter = $"(&(|(objectClass=user)(objectClass=group)(objectClass=contact))({propertyName}={EscapeLdapFilterValue(propertyValue)}))";
-            // An empty ou binds to the server root, so the search then covers the whole default
-            // naming context.
-            using (DirectoryEntry dirEntry = BuildDirectoryEntry(ou))
+            // An empty ou searches the whole default naming context.
+            using (DirectoryEntry dirEntry = BuildDirectoryEntry(string.IsNullOrEmpty(ou) ? GetADDomainDN() : ou))
             {
                 using (DirectorySearcher ds = new DirectorySearcher(dirEntry))
                 {
@@ -659,7 +659,7 @@ namespace EVBENIA.Agent.Service.Helpers
                 if (objectCls == objectClass.User)
                 {
                     // Build the filter.
-                    ds.Filter = "(&(objectClass=user) (|(cn=" + szObjectName + ")(userPrincipalName=" +
+                    ds.Filter = "(&(objectClass=user)(|(cn=" + szObjectName + ")(userPrincipalName=" +
                                 szObjectName + ")))";
                 }
                 // Search as a group.
@@ -832,10 +832,10 @@ namespace EVBENIA.Agent.Service.Helpers
                     return default;
                 }
 
-                long timeStamp = (long)sr.Properties[propName][0];
+                long timeStamp = Convert.ToInt64(sr.Properties[propName][0]);
                 // long.MaxValue marks "never" in AD FILETIME attributes and maps to null, like a
                 // missing or unreadable value.
-                return (timeStamp == long.MaxValue) ? default : DateTime.FromFileTimeUtc(timeStamp);
+                return (timeStamp == long.MaxValue) ? default(DateTime?) : DateTime.FromFileTimeUtc(timeStamp);
             }
             catch (Exception)
             { }
