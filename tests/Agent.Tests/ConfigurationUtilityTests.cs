@@ -2,6 +2,7 @@ using EVBENIA.Agent.Configuration.Helpers;
 using EVBENIA.Agent.Service.HubClients;
 using EVBENIA.Agent.Shared.SQlite;
 using EVBENIA.Entity.ConfigUtility;
+using System.Windows.Forms;
 
 namespace Agent.Tests;
 
@@ -12,7 +13,17 @@ namespace Agent.Tests;
 [Collection("agent")]
 public class ConfigurationUtilityTests
 {
+    // The main window, not shown, hosting the form as the utility's does (its tooltips need it).
+    private static readonly Configurations Window;
     private readonly AgentFixture _fixture;
+
+    static ConfigurationUtilityTests()
+    {
+        // Keeps the test threads' context: no message loop runs here for a Windows Forms one, so the
+        // fixture's blocking hub calls would wait on it forever.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        Window = new Configurations();
+    }
 
     public ConfigurationUtilityTests(AgentFixture fixture)
     {
@@ -33,7 +44,7 @@ public class ConfigurationUtilityTests
     [Fact]
     public async Task ConnectShowsTheErrorForAnEmptyOrBadTokenAndStoresAGoodOne()
     {
-        var form = Configurations.EntityConfigurationForm;
+        var form = (EntityConfiguration)Window.Controls[0];
         form.txtToken.Text = " ";
         Assert.Equal("Please enter the auth token.", await form.ConnectEntity());
         form.txtToken.Text = "not a token";
@@ -61,7 +72,7 @@ public class ConfigurationUtilityTests
     [Fact]
     public async Task DCSettingsTestRedWithAWrongPasswordGreenWithTheRightOneAndAreStored()
     {
-        var form = Configurations.EntityConfigurationForm;
+        var form = (EntityConfiguration)Window.Controls[0];
         form.txtDomainControllers.Text = "127.0.0.1";
         form.txtAdmin.Text = @"CORP\Administrator";
         form.txtRootOU.Text = AgentFixture.BaseDN;
