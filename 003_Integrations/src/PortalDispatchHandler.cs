@@ -23,14 +23,7 @@ public sealed class PortalDispatchHandler
     public PortalDispatchHandler(HttpClient http, ILogger<PortalDispatchHandler> logger)
     {
         _logger = logger;
-
-        var handler = new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback =
-                (_, _, _, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None
-        };
-
-        _http = new HttpClient(handler);
+        _http = http;
     }
 
     /// <summary>
@@ -198,7 +191,7 @@ public sealed class PortalDispatchHandler
         {
             var loggedHeaders = request.Headers.Select(h => new KeyValuePair<string, IEnumerable<string>>(
                 h.Key,
-                IsSensitiveHeader(h.Key) ? new[] { "***" } : h.Value));
+                IsSensitiveHeader(h.Key) || integration.SendAs.Contains(h.Key, StringComparison.OrdinalIgnoreCase) ? new[] { "***" } : h.Value));
 
             return DeliveryRequestLogBuilder.Build(
                 httpMethod,
