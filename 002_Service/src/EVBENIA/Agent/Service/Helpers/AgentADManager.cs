@@ -310,7 +310,7 @@ namespace EVBENIA.Agent.Service.Helpers
 
             try
             {
-                using var rootEntry = BuildDirectoryEntry("RootDSE");
+                using var rootEntry = BuildDirectoryEntry(); // the server path alone reads the RootDSE under mono
                 szDomainDN = rootEntry.Properties["DefaultNamingContext"].Value.ToString();
             }
             catch (Exception)
@@ -430,9 +430,8 @@ namespace EVBENIA.Agent.Service.Helpers
             // Matches users, groups and contacts together, so a name held by any of them counts as
             // taken. The value is escaped, but propertyName goes in unescaped.
             var filter = $"(&(|(objectClass=user)(objectClass=group)(objectClass=contact))({propertyName}={EscapeLdapFilterValue(propertyValue)}))";
-            // An empty ou binds to the server root, so the search then covers the whole default
-            // naming context.
-            using (DirectoryEntry dirEntry = BuildDirectoryEntry(ou))
+            // An empty ou searches the whole default naming context.
+            using (DirectoryEntry dirEntry = BuildDirectoryEntry(string.IsNullOrEmpty(ou) ? GetADDomainDN() : ou))
             {
                 using (DirectorySearcher ds = new DirectorySearcher(dirEntry))
                 {

@@ -9,11 +9,19 @@ public class OUAdminDto
 
 public class AddOUInputDto
 {
+    /// <summary>
+    /// The parent OU; empty or not an OU DN means the configured root.
+    /// </summary>
     public string OUDN { get; set; }
+    public string OUName { get; set; }
 }
 
 public class AddOUOutputDto : StatusDto
 {
+    /// <summary>
+    /// The DN of the new OU.
+    /// </summary>
+    public string OUDN { get; set; }
 }
 
 public class OUInputDto
@@ -25,6 +33,13 @@ public class OUInputDto
 public class OUTreeListDto : StatusDto
 {
     public string RootOUDN { get; set; }
+    public List<OUTreeItemDto> OUs { get; set; }
+}
+
+public class OUTreeItemDto
+{
+    public string Name { get; set; }
+    public string OUDN { get; set; }
 }
 
 public class DeleteADObjectDto
