@@ -310,7 +310,7 @@ namespace EVBENIA.Agent.Service.Helpers
 
             try
             {
-                using var rootEntry = BuildDirectoryEntry(); // the server path alone reads the RootDSE under mono
+                using var rootEntry = BuildDirectoryEntry();
                 szDomainDN = rootEntry.Properties["DefaultNamingContext"].Value.ToString();
             }
             catch (Exception)
