@@ -123,7 +123,7 @@ public class AgentFixture : IDisposable
 
     private static string FindRoot()
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(AgentFixture).Assembly.Location));
         while (!File.Exists(Path.Combine(dir.FullName, "EVBENIA.sln")))
         {
             dir = dir.Parent;

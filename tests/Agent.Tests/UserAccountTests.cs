@@ -1,6 +1,7 @@
 using System.DirectoryServices;
 using System.Text.Json;
 using EVBENIA.Agent.Service.Extension;
+using EVBENIA.Agent.Service.Helpers;
 using EVBENIA.Agent.Shared.SQlite;
 using EVBENIA.Contracts.Dtos.AD;
 using EVBENIA.Core.Services;
@@ -165,7 +166,7 @@ public class UserAccountTests : IDisposable
         return connectivity;
     }
 
-    private DirectoryEntry Entry(string dn) => new($"LDAP://{_dc}/{dn}", @"CORP\Administrator", AgentFixture.AdminPassword);
+    private DirectoryEntry Entry(string dn) => new AgentDirectoryEntry($"LDAP://{_dc}/{dn}", @"CORP\Administrator", AgentFixture.AdminPassword);
 
     private string Read(string attribute)
     {
@@ -177,7 +178,7 @@ public class UserAccountTests : IDisposable
     {
         try
         {
-            using var user = new DirectoryEntry($"LDAP://{_dc}/{_userDn}", @"CORP\" + _name, password);
+            using var user = new AgentDirectoryEntry($"LDAP://{_dc}/{_userDn}", @"CORP\" + _name, password);
             return user.Name != null;
         }
         catch (Exception)

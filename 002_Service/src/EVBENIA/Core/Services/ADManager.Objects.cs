@@ -1,5 +1,6 @@
 using System.DirectoryServices;
 using EVBENIA.Agent.Service.Extension;
+using EVBENIA.Agent.Service.Helpers;
 using EVBENIA.Contracts.Dtos.AD;
 using EVBENIA.Contracts.Dtos.OU;
 using EVBENIA.Contracts.Dtos.Shared;
@@ -21,7 +22,8 @@ public partial class ADManager
     public AddOUOutputDto CreateADOrganization(AddOUInputDto input)
     {
         using var parent = BuildDirectoryEntry(_rootOUDN);
-        using var ou = parent.Children.Add("OU=" + input.OUName, "organizationalUnit");
+        // The new entry shares the parent's connection, which disposing the parent closes.
+        var ou = parent.Children.Add("OU=" + input.OUName, "organizationalUnit");
         ou.Properties[ObjectClass].Value = "organizationalUnit";
         ou.CommitChanges();
         ou.RefreshCache();
@@ -40,7 +42,7 @@ public partial class ADManager
         {
             result.OUs.Add(new OUTreeItemDto { Name = root.Properties[Name].Value?.ToString(), OUDN = _rootOUDN });
         }
-        using var searcher = new DirectorySearcher(root, "(objectClass=organizationalUnit)", new[] { Name, DistinguishedName }, SearchScope.Subtree);
+        using var searcher = new AgentDirectorySearcher(root, "(objectClass=organizationalUnit)", new[] { Name, DistinguishedName }, SearchScope.Subtree);
         foreach (SearchResult sr in searcher.FindAll())
         {
             var dn = GetSRPropertyStr(sr, DistinguishedName);
@@ -62,7 +64,7 @@ public partial class ADManager
             // DeleteTree removes only leaf entries under mono, so the subtree goes entry by entry,
             // longest DN (deepest) first; the OU itself comes last.
             using var ou = BuildDirectoryEntry(dn);
-            using var searcher = new DirectorySearcher(ou, "(objectClass=*)", new[] { DistinguishedName }, SearchScope.Subtree);
+            using var searcher = new AgentDirectorySearcher(ou, "(objectClass=*)", new[] { DistinguishedName }, SearchScope.Subtree);
             dns = searcher.FindAll().Cast<SearchResult>().Select(sr => GetSRPropertyStr(sr, DistinguishedName)).OrderByDescending(d => d.Length).ToList();
         }
         foreach (var entryDn in dns)
@@ -117,7 +119,8 @@ public partial class ADManager
     {
         var objectClass = input.ObjectType.ToLowerInvariant();
         using var parent = BuildDirectoryEntry(string.IsNullOrEmpty(input.OUDN) ? _rootOUDN : input.OUDN);
-        using var entry = parent.Children.Add("CN=" + input.Name, objectClass);
+        // The new entry shares the parent's connection, which disposing the parent closes.
+        var entry = parent.Children.Add("CN=" + input.Name, objectClass);
         entry.Properties[ObjectClass].Value = objectClass;
         string samName = null;
         if (!IsContact(objectClass))
@@ -150,7 +153,7 @@ public partial class ADManager
     {
         var result = new ObjectTreeListDto { IsSuccess = true, Objects = new List<ADObjectDto>() };
         using var container = BuildDirectoryEntry(string.IsNullOrEmpty(input.OUDN) ? _rootOUDN : input.OUDN);
-        using var searcher = new DirectorySearcher(container, "(|(objectClass=user)(objectClass=group)(objectClass=contact))",
+        using var searcher = new AgentDirectorySearcher(container, "(|(objectClass=user)(objectClass=group)(objectClass=contact))",
             new[] { Name, DistinguishedName, ObjectClass }, SearchScope.OneLevel);
         foreach (SearchResult sr in searcher.FindAll())
         {

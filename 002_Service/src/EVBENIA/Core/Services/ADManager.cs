@@ -60,7 +60,8 @@ public partial class ADManager : AgentADManager, IADRepository
             return new StatusDto { ErrorDetails = $"User '{connectivity.Username}' already exists" };
         }
         using var parent = BuildDirectoryEntry(_rootOUDN);
-        using var user = parent.Children.Add("CN=" + connectivity.Username, "user");
+        // The new entry shares the parent's connection, which disposing the parent closes.
+        var user = parent.Children.Add("CN=" + connectivity.Username, "user");
         user.Properties[ObjectClass].Value = "user";
         user.Properties["sAMAccountName"].Value = GetAvailableSAMName(connectivity.Username);
         user.CommitChanges();
@@ -178,7 +179,7 @@ public partial class ADManager : AgentADManager, IADRepository
     public AccountExpiryDateOutputDto GetAccountExpiryDate(ADPropertiesGetInputDto input)
     {
         using var entry = BuildDirectoryEntry(input.ObjectDn);
-        using var searcher = new DirectorySearcher(entry, "(objectClass=*)", new[] { "accountExpires" }, SearchScope.Base);
+        using var searcher = new AgentDirectorySearcher(entry, "(objectClass=*)", new[] { "accountExpires" }, SearchScope.Base);
         var sr = searcher.FindOne();
         return new AccountExpiryDateOutputDto { IsSuccess = true, AccountExpiryDate = GetSRPropertyDateTime(sr, "accountExpires") };
     }
@@ -201,7 +202,7 @@ public partial class ADManager : AgentADManager, IADRepository
     {
         var sam = EscapeLdapFilterValue(username.Split('\\').Last());
         using var domain = BuildDirectoryEntry(GetADDomainDN());
-        using var searcher = new DirectorySearcher(domain, $"(&(objectClass=user)(|(sAMAccountName={sam})(userPrincipalName={EscapeLdapFilterValue(username)})))");
+        using var searcher = new AgentDirectorySearcher(domain, $"(&(objectClass=user)(|(sAMAccountName={sam})(userPrincipalName={EscapeLdapFilterValue(username)})))");
         return searcher.FindOne();
     }
 }

@@ -180,9 +180,9 @@ namespace EVBENIA.Agent.Service.Helpers
                 var isSsl = Convert.ToBoolean(this._isSSL) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
                             AuthenticationTypes.ReadonlyServer | AuthenticationTypes.Signing | AuthenticationTypes.Sealing | AuthenticationTypes.Secure;
                 var path = $"LDAP://{dc}";
-                using (var directoryEntry = new DirectoryEntry(path, adAdmin, password, isSsl))
+                using (var directoryEntry = new AgentDirectoryEntry(path, adAdmin, password, isSsl))
                 {
-                    using (var searcher = new DirectorySearcher(directoryEntry))
+                    using (var searcher = new AgentDirectorySearcher(directoryEntry))
                     {
                         searcher.Filter = "(objectclass=*)";
                         searcher.SearchScope = SearchScope.Base;
@@ -434,7 +434,7 @@ namespace EVBENIA.Agent.Service.Helpers
             // An empty ou searches the whole default naming context.
             using (DirectoryEntry dirEntry = BuildDirectoryEntry(string.IsNullOrEmpty(ou) ? GetADDomainDN() : ou))
             {
-                using (DirectorySearcher ds = new DirectorySearcher(dirEntry))
+                using (DirectorySearcher ds = new AgentDirectorySearcher(dirEntry))
                 {
                     ds.Filter = filter;
                     var searchResult = ds.FindOne();
@@ -456,7 +456,7 @@ namespace EVBENIA.Agent.Service.Helpers
         {
             var isSsl = connInfo.IsSSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
                             AuthenticationTypes.ReadonlyServer | AuthenticationTypes.Signing | AuthenticationTypes.Sealing | AuthenticationTypes.Secure;
-            return new DirectoryEntry(ADHelpers.FormatObjectPath(connInfo.DomainControllers, connInfo.RootOU),
+            return new AgentDirectoryEntry(ADHelpers.FormatObjectPath(connInfo.DomainControllers, connInfo.RootOU),
                 connInfo.Admin, connInfo.Password, isSsl);
         }
 
@@ -468,7 +468,7 @@ namespace EVBENIA.Agent.Service.Helpers
         protected DirectoryEntry BuildDirectoryEntry(string DN = "", bool isRootDirectory = false)
         {
             // Every entry here uses the server, credentials and bind flags chosen at construction.
-            return new DirectoryEntry(ADHelpers.FormatObjectPath(_adServer, DN, isRootDirectory), _adAdmin,
+            return new AgentDirectoryEntry(ADHelpers.FormatObjectPath(_adServer, DN, isRootDirectory), _adAdmin,
                 _adPassword, _authType);
         }
 
@@ -488,11 +488,11 @@ namespace EVBENIA.Agent.Service.Helpers
             {
                 if ((string.IsNullOrEmpty(szADAdmin)) || (string.IsNullOrEmpty(szADPassword)))
                 {
-                    de = new DirectoryEntry(LDAP + szADServer);
+                    de = new AgentDirectoryEntry(LDAP + szADServer);
                 }
                 else
                 {
-                    de = new DirectoryEntry(LDAP + szADServer, szADAdmin, szADPassword);
+                    de = new AgentDirectoryEntry(LDAP + szADServer, szADAdmin, szADPassword);
                 }
             }
             else
@@ -507,11 +507,11 @@ namespace EVBENIA.Agent.Service.Helpers
 
                 if ((string.IsNullOrEmpty(szADAdmin)) || (string.IsNullOrEmpty(szADPassword)))
                 {
-                    de = new DirectoryEntry(FormatObjPath(szDN, szADServer));
+                    de = new AgentDirectoryEntry(FormatObjPath(szDN, szADServer));
                 }
                 else
                 {
-                    de = new DirectoryEntry(FormatObjPath(szDN, szADServer), szADAdmin, szADPassword);
+                    de = new AgentDirectoryEntry(FormatObjPath(szDN, szADServer), szADAdmin, szADPassword);
                 }
             }
 
@@ -654,7 +654,7 @@ namespace EVBENIA.Agent.Service.Helpers
             try
             {
                 using var deRes = BuildDirectoryEntry(szOUDn);
-                using var ds = new DirectorySearcher(deRes);
+                using var ds = new AgentDirectorySearcher(deRes);
                 // Search as a user.
                 if (objectCls == objectClass.User)
                 {
@@ -720,7 +720,7 @@ namespace EVBENIA.Agent.Service.Helpers
             DirectoryEntry deResult = null;
             using (var deRes = BuildDirectoryEntry(DomainName, Server, Adminuser, Adminpassword))
             {
-                using var ds = new DirectorySearcher(deRes);
+                using var ds = new AgentDirectorySearcher(deRes);
                 if (string.IsNullOrEmpty(szObjectType))
                 {
                     // The key value goes into the filter unescaped.
@@ -896,7 +896,7 @@ namespace EVBENIA.Agent.Service.Helpers
         {
             // A base-scope search on the entry itself, with an "(attr=*)" filter and only that
             // attribute loaded, so computed attributes come back.
-            DirectorySearcher searcher = new DirectorySearcher(entry,
+            DirectorySearcher searcher = new AgentDirectorySearcher(entry,
             string.Format("({0}=*)", attr), new string[] { attr }, SearchScope.Base);
 
             SearchResult result = searcher.FindOne();
