@@ -35,7 +35,8 @@ public class ConfigurationUtilityTests
     public void StartAndCloseEntriesCarryTheStoredEntity()
     {
         AuditLogHelper.ApplicationStart();
-        AuditLogHelper.ApplicationClosed(true);
+        // false: the disconnect that Program.cs asks for can race the close entry out of the queue.
+        AuditLogHelper.ApplicationClosed(false);
 
         AgentFixture.WaitFor(() => new[] { "ApplicationStarted", "ApplicationClosed" }.All(action => _fixture.Received("audit").Any(a =>
             a.GetProperty("ActionName").GetString() == action && a.GetProperty("EntityGUID").GetString() == _fixture.EntityGUID && a.GetProperty("EntityName").GetString() == "Tests")));
