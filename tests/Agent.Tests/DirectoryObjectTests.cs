@@ -58,18 +58,18 @@ public class DirectoryObjectTests
         {
             Ok("CreateUpnSuffix", new { OUDN = ou, UPNSuffixes = new[] { a, b } });
             Ok("DeleteUpnSuffix", new { OUDN = ou, UPNSuffixes = new[] { a } });
-            Assert.Equal(new[] { b }, Strings(fixture.Call("GetUpnTree", new { OUDN = ou }), "UpnSuffixes"));
+            Assert.Equal(new[] { b }, Strings(Ok("GetUpnTree", new { OUDN = ou }), "UpnSuffixes"));
 
             Ok("CreateUpnSuffix", new { UPNSuffixes = new[] { forest } });
-            Assert.Contains(forest, Strings(fixture.Call("GetUpnTree", new { }), "UpnSuffixes"));
-            Assert.DoesNotContain(forest, Strings(fixture.Call("GetUpnTree", new { OUDN = ou }), "UpnSuffixes"));
+            Assert.Contains(forest, Strings(Ok("GetUpnTree", new { }), "UpnSuffixes"));
+            Assert.DoesNotContain(forest, Strings(Ok("GetUpnTree", new { OUDN = ou }), "UpnSuffixes"));
         }
         finally
         {
             fixture.Call("DeleteUpnSuffix", new { UPNSuffixes = new[] { forest } });
             DeleteOU(ou);
         }
-        Assert.DoesNotContain(forest, Strings(fixture.Call("GetUpnTree", new { }), "UpnSuffixes"));
+        Assert.DoesNotContain(forest, Strings(Ok("GetUpnTree", new { }), "UpnSuffixes"));
     }
 
     [Fact]

@@ -502,9 +502,9 @@ namespace EVBENIA.Agent.Service.HubClients
                     }
                     ADManager rep = new ADManager(configuration.DCConfiguration.Map<ConnectivityDto>());
 
-                    // Only UpnSuffixes is filled, so IsSuccess keeps the false it was given at
-                    // construction unless set elsewhere.
+                    // GetUPNTreeSuffixes returns only the list, so success is set here.
                     result.UpnSuffixes = rep.GetUPNTreeSuffixes(input.OUDN, false);
+                    result.IsSuccess = true;
                 }
                 catch (Exception ex)
                 {
