@@ -93,7 +93,7 @@ public static class AuditLogHelper
         try
         {
             var domain = DomainController.FindOne(new DirectoryContext(DirectoryContextType.Domain, "corp.example"));
-            IPAddress.Parse(((DirectoryServer)domain).IPAddress);
+            return IPAddress.Parse(((DirectoryServer)domain).IPAddress).ToString();
         }
         catch
         {

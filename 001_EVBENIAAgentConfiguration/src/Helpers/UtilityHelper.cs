@@ -19,6 +19,7 @@ public static class UtilityHelper
         try
         {
             var path = GetImagesFolderPath();
+            var previous = pb.Image;
             if (isInit)
             {
                 pb.Image = Image.FromFile(path + "\\spin.gif");
@@ -36,6 +37,9 @@ public static class UtilityHelper
                     pb.Image = Image.FromFile(path + "\\cross.png");
                 }
             }
+
+            // The replaced image is released only once the new one has loaded.
+            previous?.Dispose();
         }
         catch
         {
@@ -53,7 +57,9 @@ public static class UtilityHelper
         try
         {
             var path = GetImagesFolderPath();
+            var previous = pb.Image;
             pb.Image = Image.FromFile(path + "\\spin.gif");
+            previous?.Dispose();
         }
         catch
         {
@@ -65,7 +71,9 @@ public static class UtilityHelper
     {
         try
         {
+            var previous = pb.Image;
             pb.Image = null;
+            previous?.Dispose();
         }
         catch
         {
