@@ -50,6 +50,9 @@ public class UserAccountTests : IDisposable
     [Fact]
     public void Connect_and_VerifyDCCredential_follow_the_stored_admin_password()
     {
+        var unreachable = Connectivity();
+        unreachable.DomainControllers = "127.0.0.1:1";
+        Assert.False(new AgentADManager(unreachable).IsDCConnected());
         Assert.True(_fixture.Call("Connect").GetProperty("IsSuccess").GetBoolean());
         Assert.True(_fixture.Call("VerifyDCCredential").GetProperty("IsSuccess").GetBoolean());
         var dal = new DataAccessLayer();

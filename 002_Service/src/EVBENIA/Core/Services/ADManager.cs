@@ -41,6 +41,7 @@ public partial class ADManager : AgentADManager, IADRepository
                 return new StatusDto { IsSuccess = true };
             }
         }
+        _adServer = null;
         return new StatusDto { ErrorDetails = "Unable to bind to a domain controller" };
     }
 

@@ -147,10 +147,14 @@ namespace EVBENIA.Agent.Service.Helpers
                 _adServer = server;
                 // Connect binds through BuildDirectoryEntry, which reads _adServer, so the
                 // candidate has to be assigned before the test.
-                if (!Connect(_rootOUDN)) continue;
+                if (!Connect(_rootOUDN))
+                {
+                    // A candidate that does not bind is cleared, so if none binds IsDCConnected
+                    // reports false.
+                    _adServer = null;
+                    continue;
+                }
                 _adServer = server;
-                // If no controller binds, _adServer keeps the last candidate tried, so
-                // IsDCConnected still reports true.
                 break;
             }
         }
@@ -333,7 +337,7 @@ namespace EVBENIA.Agent.Service.Helpers
 
             try
             {
-                using var rootEntry = BuildDirectoryEntry("RootDSE");
+                using var rootEntry = BuildDirectoryEntry("", szDomainController, _adAdmin, _adPassword);
                 szDomainDN = rootEntry.Properties["DefaultNamingContext"].Value.ToString();
             }
             catch (Exception)
@@ -620,10 +624,10 @@ namespace EVBENIA.Agent.Service.Helpers
         /// </returns>
         protected bool CheckDNExists(string dn)
         {
-            // Building a DirectoryEntry does not contact the server and never returns null here,
-            // so this is true for any DN.
+            // Building a DirectoryEntry does not contact the server, so Connect binds to the DN,
+            // which fails for a DN that does not exist.
             using var obj = this.BuildDirectoryEntry(dn);
-            if (obj != null)
+            if (obj != null && Connect(dn))
             {
                 return true;
             }
@@ -666,7 +670,7 @@ namespace EVBENIA.Agent.Service.Helpers
                 if (objectCls == objectClass.Group)
                 {
                     // Build the filter.
-                    ds.Filter = "(&(objectClass=group) (|(cn=" + szObjectName + ")(sAMAccountName=" + szObjectName +
+                    ds.Filter = "(&(objectClass=group)(|(cn=" + szObjectName + ")(sAMAccountName=" + szObjectName +
                                 ")))";
                 }
                 // Search as a machine.
@@ -679,7 +683,7 @@ namespace EVBENIA.Agent.Service.Helpers
                 if (objectCls == objectClass.ByDN)
                 {
                     // Despite the ByDN name, this matches users by sAMAccountName.
-                    ds.Filter = "(&(objectClass=user)((sAMAccountName=" + szObjectName + ")))";
+                    ds.Filter = "(&(objectClass=user)(sAMAccountName=" + szObjectName + "))";
                 }
 
                 var sr = ds.FindOne();
@@ -723,13 +727,13 @@ namespace EVBENIA.Agent.Service.Helpers
                 using var ds = new AgentDirectorySearcher(deRes);
                 if (string.IsNullOrEmpty(szObjectType))
                 {
-                    // The key value goes into the filter unescaped.
-                    ds.Filter = "(&(objectClass=*)(" + szKeyAttributeName + "=" + szKeyAttributeValue + "))";
+                    // The key value is escaped for the filter; the attribute name goes in as given.
+                    ds.Filter = "(&(objectClass=*)(" + szKeyAttributeName + "=" + EscapeLdapFilterValue(szKeyAttributeValue) + "))";
                 }
                 else
                 {
                     ds.Filter = "(&(objectClass=" + szObjectType.ToLower() + ")(" + szKeyAttributeName + "=" +
-                                szKeyAttributeValue + "))";
+                                EscapeLdapFilterValue(szKeyAttributeValue) + "))";
                 }
 
                 try
@@ -896,7 +900,7 @@ namespace EVBENIA.Agent.Service.Helpers
         {
             // A base-scope search on the entry itself, with an "(attr=*)" filter and only that
             // attribute loaded, so computed attributes come back.
-            DirectorySearcher searcher = new AgentDirectorySearcher(entry,
+            using DirectorySearcher searcher = new AgentDirectorySearcher(entry,
             string.Format("({0}=*)", attr), new string[] { attr }, SearchScope.Base);
 
             SearchResult result = searcher.FindOne();
@@ -970,9 +974,9 @@ namespace EVBENIA.Agent.Service.Helpers
                     adsLargeInteger,
                     null);
 
-            // The high part is shifted up 32 bits. Adding the signed low part subtracts 2^32
-            // whenever its top bit is set.
-            return ((long)highPart * 0x100000000) + lowPart;
+            // The high part is shifted up 32 bits; the low part is added unsigned, as its top bit
+            // belongs to the value.
+            return ((long)highPart * 0x100000000) + (uint)lowPart;
         }
 
 

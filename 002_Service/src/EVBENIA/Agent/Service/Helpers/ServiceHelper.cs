@@ -11,7 +11,7 @@ namespace EVBENIA.Agent.Service.Helpers
         {
             try
             {
-                var service = new ServiceController(serviceName);
+                using var service = new ServiceController(serviceName);
                 // A service that is already stopped or stop-pending skips Stop and only waits for
                 // it to reach Stopped.
                 if (service.Status.Equals(ServiceControllerStatus.Running) || service.Status.Equals(ServiceControllerStatus.StartPending))
@@ -47,8 +47,8 @@ namespace EVBENIA.Agent.Service.Helpers
                 CreateNoWindow = true
             };
             // Starts the process and returns without waiting, so the restart's result is never
-            // checked.
-            Process.Start(psi);
+            // checked; only the handle to it is released.
+            Process.Start(psi)?.Dispose();
         }
     }
 }
