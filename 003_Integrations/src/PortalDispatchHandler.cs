@@ -28,7 +28,7 @@ public sealed class PortalDispatchHandler
 
     /// <summary>
     /// Attempt comes from the envelope, so each retry logs its own attempt number. Only timeouts
-    /// propagate; other failures are logged and swallowed.
+    /// and outbox cancellation propagate; other failures are logged and swallowed.
     /// </summary>
     public async Task Handle(PortalDispatch message, IMessageContext context, IServiceScopeFactory scopeFactory, CancellationToken cancellationToken)
     {
@@ -176,7 +176,7 @@ public sealed class PortalDispatchHandler
                 GetRequestLogJson(err: $"{ex.Message}", responseStatus: referenceResponseStatus, respBody: responseBody));
             return;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             sw.Stop();
             const string referenceResponseStatus = "0 Unknown Error";

@@ -142,7 +142,7 @@ public sealed class IntegrationsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job3_UnknownOrUnsubscribedSendNothing_FailureIsNotRetried_TimeoutIsRetried()
+    public async Task Job3_UnknownOrUnsubscribedSendNothing_FailureIsNotRetried_TimeoutIsRetried_CancellationPropagates()
     {
         await AddWebhook(new() { TargetUrl = _rx.Prefix + "fail" }, IntegrationEvents.UserResetPassword);
         await AddWebhook(new() { TargetUrl = _rx.Prefix + "slow" }, IntegrationEvents.DeleteObject);
@@ -164,6 +164,14 @@ public sealed class IntegrationsTests : IAsyncLifetime
         Assert.Equal([("Timeout", 1), ("200 OK", 2)], slow.Select(l => (l.Status, l.AttemptCount)));
         Assert.Equal("Request timeout.", (string?)JsonNode.Parse(slow[0].PayLoad)!["error"]);
         Assert.Equal(["/fail", "/slow", "/slow"], _rx.Requests.Select(x => x.Path).Order());
+
+        // The outbox cancelling a send (host shutdown) propagates, so the message is not completed as handled.
+        var hang = await AddWebhook(new() { TargetUrl = _rx.Prefix + "hang" });
+        using var cts = new CancellationTokenSource(500);
+        await using var scope = sp.CreateAsyncScope();
+        var handler = ActivatorUtilities.CreateInstance<PortalDispatchHandler>(sp);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => handler.Handle(new(IntegrationEvents.DeleteObject, hang, 0, [], Upn),
+            scope.ServiceProvider.GetRequiredService<IMessageContext>(), sp.GetRequiredService<IServiceScopeFactory>(), cts.Token));
     }
 
     private static IntegrationsDbContext Db() => new(new DbContextOptionsBuilder<IntegrationsDbContext>().UseNpgsql(Cs).Options);
@@ -230,7 +238,7 @@ public sealed class IntegrationsTests : IAsyncLifetime
         {
             var path = c.Request.Url!.AbsolutePath;
             Requests.Enqueue((path, c.Request.Headers, await new StreamReader(c.Request.InputStream).ReadToEndAsync()));
-            if (path == "/slow" && Requests.Count(r => r.Path == path) == 1)
+            if (path == "/hang" || path == "/slow" && Requests.Count(r => r.Path == path) == 1)
                 await Task.Delay(5000);
             c.Response.StatusCode = path == "/fail" ? 500 : 200;
             try { c.Response.Close(); } catch (Exception) { } // the client may have given up
