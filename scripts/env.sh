@@ -9,7 +9,7 @@ KEY="$MONO_REGISTRY_PATH/LocalMachine/software/evbenia portal/agent"
 mkdir -p "$KEY"
 cat >"$KEY/values.xml" <<XML
 <values>
-<value name="InstallPath" type="string">$ROOT/001_EVBENIAAgentConfiguration</value>
+<value name="InstallPath" type="string">$ROOT/EVBENIA.Agent.Configuration</value>
 <value name="AppVersion" type="string">1.0.0</value>
 <value name="ReleaseDate" type="string">2026-12-14</value>
 </values>

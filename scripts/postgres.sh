@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
 # Starts (or reuses) a PostgreSQL cluster on 127.0.0.1:$PGPORT (default 5433, data in /tmp/evbenia-pg),
-# creates database "integrations" and loads 003_Integrations/src/EVBENIA/Data/schema.sql (idempotent).
+# creates database "integrations" and loads Integrations/src/EVBENIA/Data/schema.sql (idempotent).
 # Needs Debian's postgresql package; run as root. Prints the connection string.
 set -euo pipefail
-SCHEMA=$(cd "$(dirname "$0")/.." && pwd)/003_Integrations/src/EVBENIA/Data/schema.sql
+SCHEMA=$(cd "$(dirname "$0")/.." && pwd)/Integrations/src/EVBENIA/Data/schema.sql
 PORT=${PGPORT:-5433}
 DIR=${PGDIR:-/tmp/evbenia-pg}
 BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)

@@ -7,8 +7,8 @@ source "$(dirname "$0")/env.sh"
 cd "$ROOT"
 bash scripts/samba-dc.sh
 bash scripts/portal-hub.sh
-dotnet build -v q -nologo 002_Service >/dev/null
-sqlite3 "$EVBENIA_AGENT_DB" <002_Service/src/EVBENIA/Agent/Shared/SQlite/schema.sql
+dotnet build -v q -nologo EVBENIA.Agent.Service >/dev/null
+sqlite3 "$EVBENIA_AGENT_DB" <EVBENIA.Agent.Service/src/EVBENIA/Agent/Shared/SQlite/schema.sql
 if [ "$(sqlite3 "$EVBENIA_AGENT_DB" 'SELECT COUNT(*) FROM tblEntity')" = 0 ]; then
   guid=$(cat /proc/sys/kernel/random/uuid)
   token=$(curl -sf "$HUB_URL/token?entityName=Demo&entityGuid=$guid&mediationServer=$(hostname)&isMaster=true")
@@ -18,4 +18,4 @@ if [ "$(sqlite3 "$EVBENIA_AGENT_DB" 'SELECT COUNT(*) FROM tblEntity')" = 0 ]; th
      VALUES (@guid, 'Demo', @mediator, @token, '127.0.0.1', 'CORP\\Administrator', @password, 'DC=corp,DC=example', 'LDAP')"
 fi
 echo "Entity: $(sqlite3 "$EVBENIA_AGENT_DB" 'SELECT EntityGUID FROM tblEntity ORDER BY Id LIMIT 1'); hub: $HUB_URL"
-exec mono 002_Service/bin/Debug/net48/EVBENIA.Agent.Service.exe
+exec mono EVBENIA.Agent.Service/bin/Debug/net48/EVBENIA.Agent.Service.exe

@@ -6,9 +6,9 @@ source "$(dirname "$0")/env.sh"
 cd "$ROOT"
 bash scripts/samba-dc.sh
 bash scripts/portal-hub.sh
-dotnet build -v q -nologo 001_EVBENIAAgentConfiguration >/dev/null
+dotnet build -v q -nologo EVBENIA.Agent.Configuration >/dev/null
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
   [ -e /tmp/.X11-unix/X99 ] || { nohup Xvfb :99 >"$ROOT/.run/xvfb.log" 2>&1 & sleep 1; }
 fi
-exec mono 001_EVBENIAAgentConfiguration/bin/Debug/net48/EVBENIA.Agent.Configuration.exe
+exec mono EVBENIA.Agent.Configuration/bin/Debug/net48/EVBENIA.Agent.Configuration.exe

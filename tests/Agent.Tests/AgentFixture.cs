@@ -39,7 +39,7 @@ public class AgentFixture : IDisposable
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(run, "registry"));
         using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EVBENIA Portal\Agent"))
         {
-            key.SetValue("InstallPath", Path.Combine(Root, "001_EVBENIAAgentConfiguration"));
+            key.SetValue("InstallPath", Path.Combine(Root, "EVBENIA.Agent.Configuration"));
             key.SetValue("AppVersion", "1.0.0");
             key.SetValue("ReleaseDate", "2026-12-14");
         }
