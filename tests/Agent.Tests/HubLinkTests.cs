@@ -77,7 +77,7 @@ public class HubLinkTests
         Assert.True(_fixture.Call("IsClientConnected").GetProperty("IsSuccess").GetBoolean());
 
         var dal = new DataAccessLayer();
-        dal.UpdateEntiytIsMaster(_fixture.EntityGUID, false);
+        dal.UpdateEntityIsMaster(_fixture.EntityGUID, false);
         _fixture.Call("SetEntityIsMaster");
         AgentFixture.WaitFor(() => dal.GetEntityDetailByGUID(_fixture.EntityGUID).IsMaster);
 

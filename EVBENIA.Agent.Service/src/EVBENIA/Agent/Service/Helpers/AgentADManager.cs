@@ -177,14 +177,12 @@ namespace EVBENIA.Agent.Service.Helpers
             bool isDcConnected = false;
             try
             {
-                var adAdmin = this._adAdmin;
-                var password = this._adPassword;
                 // Uses _isSSL rather than _authType; the ConnectivityDto constructor never sets
                 // _isSSL, so checks made there use the non-SSL flags.
-                var isSsl = Convert.ToBoolean(this._isSSL) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
+                var authenticationType = this._isSSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
                             AuthenticationTypes.ReadonlyServer | AuthenticationTypes.Signing | AuthenticationTypes.Sealing | AuthenticationTypes.Secure;
                 var path = $"LDAP://{dc}";
-                using (var directoryEntry = new AgentDirectoryEntry(path, adAdmin, password, isSsl))
+                using (var directoryEntry = new AgentDirectoryEntry(path, this._adAdmin, this._adPassword, authenticationType))
                 {
                     using (var searcher = new AgentDirectorySearcher(directoryEntry))
                     {
@@ -279,7 +277,7 @@ namespace EVBENIA.Agent.Service.Helpers
         }
 
         /// <summary>
-        /// Gets the group TypeDTO based on the given group TypeDTO
+        /// Gets the group type flags based on the given group type
         /// </summary>
         /// <param name="groupType">The AD group type</param>
         /// <returns></returns>
@@ -299,7 +297,7 @@ namespace EVBENIA.Agent.Service.Helpers
             }
             catch (Exception)
             {
-                // Do nothing and return the default group TypeDTO.
+                // Do nothing and return the default group type.
             }
 
             return nGroupType;
@@ -349,7 +347,7 @@ namespace EVBENIA.Agent.Service.Helpers
         }
 
         /// <summary>
-        /// Sets the default TypeDTO of user account.
+        /// Sets the default type of user account.
         /// </summary>
         /// <param name="dn">The user's DN</param>
         /// <returns>True if changes were made correctly</returns>
@@ -458,10 +456,10 @@ namespace EVBENIA.Agent.Service.Helpers
 
         protected DirectoryEntry BuildDirectoryEntry(ConnectivityDto connInfo)
         {
-            var isSsl = connInfo.IsSSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
+            var authenticationType = connInfo.IsSSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind | AuthenticationTypes.Secure :
                             AuthenticationTypes.ReadonlyServer | AuthenticationTypes.Signing | AuthenticationTypes.Sealing | AuthenticationTypes.Secure;
             return new AgentDirectoryEntry(ADHelpers.FormatObjectPath(connInfo.DomainControllers, connInfo.RootOU),
-                connInfo.Admin, connInfo.Password, isSsl);
+                connInfo.Admin, connInfo.Password, authenticationType);
         }
 
         /// <summary>
@@ -588,7 +586,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// Verifies whether an AD object exists
         /// </summary>
         /// <param name="objectDN">The DN of the AD object to verify</param>
-        /// <param name="objectType">The object's TypeDTO</param>
+        /// <param name="objectType">The object's type</param>
         /// <returns>
         /// True if the AD object exist
         /// </returns>
@@ -636,9 +634,9 @@ namespace EVBENIA.Agent.Service.Helpers
         }
 
         /// <summary>
-        /// Checks if an object with the given TypeDTO exists in the specified OU
+        /// Checks if an object with the given type exists in the specified OU
         /// </summary>
-        /// <param name="objectCls">The class TypeDTO of the AD object that is being checked for existence</param>
+        /// <param name="objectCls">The class type of the AD object that is being checked for existence</param>
         /// <param name="szObjectName">The name of the AD object that is being checked for existence</param>
         /// <param name="szOUDn">The OU's DN in which the check will be conducted</param>
         /// <returns></returns>
@@ -715,7 +713,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <param name="Adminpassword">Password of the admin for authentication</param>
         /// <param name="szKeyAttributeName">The key attribute name that will be used to check if the AD object exists</param>
         /// <param name="szKeyAttributeValue">The key attribute value that will be used to check if the AD object exists</param>
-        /// <param name="szObjectType">The AD object TypeDTO</param>
+        /// <param name="szObjectType">The AD object type</param>
         /// <returns>The DirectoryEntry object of the AD object</returns>
         protected DirectoryEntry CheckObjectExists(string Server, string DomainName,
            string Adminuser, string Adminpassword, string szKeyAttributeName, string szKeyAttributeValue,
@@ -849,10 +847,10 @@ namespace EVBENIA.Agent.Service.Helpers
         }
 
         /// <summary>
-        /// Converts the group TypeDTO returned from the AD into a simple security or distribution type.
+        /// Converts the group type returned from the AD into a simple security or distribution type.
         /// </summary>
-        /// <param name="type">The group TypeDTO returned from the AD</param>
-        /// <returns>The simple group TypeDTO</returns>
+        /// <param name="type">The group type returned from the AD</param>
+        /// <returns>The simple group type</returns>
         protected string GroupDetailedType(string type)
         {
             type = (string.IsNullOrEmpty(type)) ? "" : type;

@@ -98,7 +98,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 {
                     // The return value is not checked, so the token is marked revoked even when
                     // the disconnect reports failure.
-                    bool isDisconnect = HubClient.DisconnectFromHUB();
+                    HubClient.DisconnectFromHUB();
                     DataAccessLayer dataCon = new DataAccessLayer();
 
                     dataCon.UpdateEntityTokenRevoked(model.EntityGUID);
@@ -970,7 +970,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 {
                     DataAccessLayer dataCon = new DataAccessLayer();
 
-                    dataCon.UpdateEntiytIsMaster(model.EntityGUID,true);
+                    dataCon.UpdateEntityIsMaster(model.EntityGUID,true);
 
                 }
                 catch (Exception ex)

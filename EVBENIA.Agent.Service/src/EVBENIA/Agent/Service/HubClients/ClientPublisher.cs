@@ -22,13 +22,11 @@ public class ClientPublisher
     /// </summary>
     public static async Task<EntityHubDto> AuthenticateToken(AuthenticationDto authDto, bool encrypt)
     {
-        var response = await HubClient.connection.InvokeCoreEx<EntityHubDto>("AuthenticateToken", authDto, encrypt, default);
-        return response;
+        return await HubClient.connection.InvokeCoreEx<EntityHubDto>("AuthenticateToken", authDto, encrypt, default);
     }
     public static async Task<StatusDto> UpdateAuthSuffixes(UpdateAuthSuffixDto suffixDto)
     {
-        var response = await HubClient.connection.InvokeCoreEx<StatusDto>("UpdateAuthSuffixes", suffixDto, true, default);
-        return response;
+        return await HubClient.connection.InvokeCoreEx<StatusDto>("UpdateAuthSuffixes", suffixDto, true, default);
     }
 
 

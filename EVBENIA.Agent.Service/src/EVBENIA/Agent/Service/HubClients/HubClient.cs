@@ -42,14 +42,12 @@ public static class HubClient
         var authtoken = objDB.GetEntityToken(0);
         if (!string.IsNullOrEmpty(authtoken))
         {
-            var Hubresponse = ConnectToHub(authtoken, isService);
-            status = Hubresponse.Result;
+            status = ConnectToHub(authtoken, isService).Result;
             // Blocks on the async calls; only the service path authenticates, and its result
             // replaces the connect status.
-            if (status.IsSuccess && isService == true)
+            if (status.IsSuccess && isService)
             {
-                var TokenResponse = Authenticate(authtoken, isService);
-                status = TokenResponse.Result;
+                status = Authenticate(authtoken, isService).Result;
 
             }
         }
@@ -78,8 +76,7 @@ public static class HubClient
             DataAccessLayer objDB = new(false);
             // Checked against the local store before decoding, so a revoked token never opens a
             // connection.
-            var IsTokenRevoked = objDB.IsTokenRevoked(authToken);
-            if (IsTokenRevoked)
+            if (objDB.IsTokenRevoked(authToken))
             {
                 LoggerHelper.LogClientMessage("Security token is revoked. Please contact technical support to get a new token.", IsError: true, ClearString: true, ActionName: "ConnectToHub");
 
@@ -100,7 +97,7 @@ public static class HubClient
             EntityName = tokenResponse.EntityName;
 
             connection = new HubConnectionBuilder()
-        .WithUrl(HubURL + "?" + "ACCESS_TOKEN" + "=" + authToken, options =>
+        .WithUrl(HubURL + "?ACCESS_TOKEN=" + authToken, options =>
         {
             // The token travels both in the query string and as a bearer header.
             options.Headers.Add("Authorization", "Bearer " + authToken);
@@ -164,7 +161,7 @@ public static class HubClient
             // below.
             status.ErrorDetails = authRes.EntityErrorMessage;
 
-            var tokenResponse = new AuthenticationDto
+            var authDto = new AuthenticationDto
             {
                 EntityName = authRes.EntityName,
                 EntityGUID = authRes.EntityGUID,
@@ -177,17 +174,17 @@ public static class HubClient
             var regInfo = RegistryHelper.GetRegData("SOFTWARE\\EVBENIA Portal\\Agent");
             if (regInfo.IsSuccess)
             {
-                tokenResponse.BuildNo = regInfo.AppVersion;
-                tokenResponse.ReleaseDate = regInfo.ReleaseDate;
+                authDto.BuildNo = regInfo.AppVersion;
+                authDto.ReleaseDate = regInfo.ReleaseDate;
             }
-            tokenResponse.AgentMachine = DNSHelper.GetMachineName();
-            status = await ClientPublisher.AuthenticateToken(tokenResponse, false);
+            authDto.AgentMachine = DNSHelper.GetMachineName();
+            status = await ClientPublisher.AuthenticateToken(authDto, false);
             if (status.IsSuccess)
             {
                 DataAccessLayer objDB = new(false);
 
                 // Persists the master flag the server assigned for this entity.
-                objDB.UpdateEntiytIsMaster(status.EntityGUID, status.IsMaster);
+                objDB.UpdateEntityIsMaster(status.EntityGUID, status.IsMaster);
             }
             // A rejected token closes the connection, so a later ConnectToHub starts afresh.
             if (!status.IsSuccess)

@@ -71,7 +71,7 @@ public class DataAccessLayer
             }, ("@guid", entityGUID)).FirstOrDefault() ?? new EntityConfDetailsModel();
     }
 
-    public void UpdateEntiytIsMaster(string entityGUID, bool isMaster)
+    public void UpdateEntityIsMaster(string entityGUID, bool isMaster)
     {
         Execute("UPDATE tblEntity SET IsMaster = @isMaster WHERE EntityGUID = @guid", ("@isMaster", isMaster ? 1 : 0), ("@guid", entityGUID));
     }
