@@ -46,10 +46,9 @@ public static class AuditLogHelper
     /// <summary>
     /// Maps the flag to "Success" or "Failed" and sends no data.
     /// </summary>
-    public static void CommitLog(string methodMane, bool isSuccess)
+    public static void CommitLog(string methodName, bool isSuccess)
     {
-        var Status = isSuccess ? "Success" : "Failed";
-        CommitLog(methodMane, status: Status, data: null);
+        CommitLog(methodName, status: isSuccess ? "Success" : "Failed", data: null);
     }
 
     /// <summary>
@@ -60,7 +59,7 @@ public static class AuditLogHelper
     {
         try
         {
-            var AL = new EntityAuditLogDto()
+            var auditLog = new EntityAuditLogDto()
             {
 
                 SessionId = _sessionId,
@@ -77,10 +76,10 @@ public static class AuditLogHelper
             // A null data leaves the Data property at its default.
             if (data != null)
             {
-                AL.Data = data;
+                auditLog.Data = data;
             }
 
-            ClientPublisher.AddEntityAuditLog(AL);
+            ClientPublisher.AddEntityAuditLog(auditLog);
         }
         catch
         {
@@ -92,8 +91,8 @@ public static class AuditLogHelper
     {
         try
         {
-            var domain = DomainController.FindOne(new DirectoryContext(DirectoryContextType.Domain, "corp.example"));
-            return IPAddress.Parse(((DirectoryServer)domain).IPAddress).ToString();
+            var domainController = DomainController.FindOne(new DirectoryContext(DirectoryContextType.Domain, "corp.example"));
+            return IPAddress.Parse(domainController.IPAddress).ToString();
         }
         catch
         {
