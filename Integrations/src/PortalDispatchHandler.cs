@@ -34,13 +34,12 @@ public sealed class PortalDispatchHandler
     {
         // Repository is scoped, so it is resolved per message instead of injected into the
         // handler.
-        var scope = scopeFactory.CreateAsyncScope();
-        await using var _ = scope;
+        await using var scope = scopeFactory.CreateAsyncScope();
 
         var repo = scope.ServiceProvider.GetRequiredService<IIntegrationsRepository>();
         var sw = Stopwatch.StartNew();
         // No envelope means a direct invocation, counted as the first attempt.
-        var attempt = (context.Envelope?.Attempts ?? 1);
+        var attempt = context.Envelope?.Attempts ?? 1;
 
         var mappings = await repo.GetMappingsByWebhookAndEventAsync(message.WebhookId, message.EventId);
         var valueTransformations = await repo.GetValueTransformationsByWebhookAndEventAsync(message.WebhookId, message.EventId);
@@ -129,32 +128,32 @@ public sealed class PortalDispatchHandler
             statusCode = response.StatusCode;
             reasonPhrase = response.ReasonPhrase;
 
-            var referenceResponseStatus = $"{(int)statusCode} {reasonPhrase}";
+            var statusText = $"{(int)statusCode} {reasonPhrase}";
             _logger.LogInformation("Response from {Url}: {StatusText} | Body: {Body}",
-                url, referenceResponseStatus, responseBody);
+                url, statusText, responseBody);
 
             // Non-success responses are logged and completed, never retried.
             if (!response.IsSuccessStatusCode)
             {
                 sw.Stop();
-                _logger.LogWarning("HTTP failure from {Url}: {StatusText}", url, referenceResponseStatus);
-                SaveLog(repo, referenceResponseStatus, message, attempt, sw.ElapsedMilliseconds,
-                    GetRequestLogJson(responseStatus: referenceResponseStatus, respBody: responseBody));
+                _logger.LogWarning("HTTP failure from {Url}: {StatusText}", url, statusText);
+                SaveLog(repo, statusText, message, attempt, sw.ElapsedMilliseconds,
+                    GetRequestLogJson(responseStatus: statusText, respBody: responseBody));
                 return;
             }
 
             sw.Stop();
-            _logger.LogInformation("Event {ActionType} accepted ({StatusText})", message.ActionType, referenceResponseStatus);
-            SaveLog(repo, referenceResponseStatus, message, attempt, sw.ElapsedMilliseconds,
-                GetRequestLogJson(responseStatus: referenceResponseStatus, respBody: responseBody));
+            _logger.LogInformation("Event {ActionType} accepted ({StatusText})", message.ActionType, statusText);
+            SaveLog(repo, statusText, message, attempt, sw.ElapsedMilliseconds,
+                GetRequestLogJson(responseStatus: statusText, respBody: responseBody));
             return;
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             sw.Stop();
-            const string referenceResponseStatus = "Timeout";
+            const string statusText = "Timeout";
             var err = "Request timeout.";
-            SaveLog(repo, referenceResponseStatus, message, attempt, sw.ElapsedMilliseconds,
+            SaveLog(repo, statusText, message, attempt, sw.ElapsedMilliseconds,
                 GetRequestLogJson(err: err, responseStatus: null, respBody: responseBody));
             throw;
         }
@@ -171,17 +170,17 @@ public sealed class PortalDispatchHandler
                     GetRequestLogJson(err: err, responseStatus: null, respBody: responseBody));
                 throw new TaskCanceledException(err, ex);
             }
-            var referenceResponseStatus = $"{(int)statusCode} {reasonPhrase}";
-            SaveLog(repo, referenceResponseStatus, message, attempt, sw.ElapsedMilliseconds,
-                GetRequestLogJson(err: $"{ex.Message}", responseStatus: referenceResponseStatus, respBody: responseBody));
+            var statusText = $"{(int)statusCode} {reasonPhrase}";
+            SaveLog(repo, statusText, message, attempt, sw.ElapsedMilliseconds,
+                GetRequestLogJson(err: ex.Message, responseStatus: statusText, respBody: responseBody));
             return;
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             sw.Stop();
-            const string referenceResponseStatus = "0 Unknown Error";
-            SaveLog(repo, referenceResponseStatus, message, attempt, sw.ElapsedMilliseconds,
-                GetRequestLogJson(err: $"{ex.Message}", responseStatus: null, respBody: responseBody));
+            const string statusText = "0 Unknown Error";
+            SaveLog(repo, statusText, message, attempt, sw.ElapsedMilliseconds,
+                GetRequestLogJson(err: ex.Message, responseStatus: null, respBody: responseBody));
             return;
         }
 
