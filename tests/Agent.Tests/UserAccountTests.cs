@@ -9,14 +9,15 @@ using EVBENIA.Core.Services;
 namespace Agent.Tests;
 
 /// <summary>
-/// ADManager part 1 through ClientChannel's handlers, against the Samba DC. Each test gets its own
-/// OU holding one user with a known password, removed afterwards.
+/// Connect, users, authentication, profile, passwords, account state and expiry through
+/// ClientChannel's handlers, against the Samba DC. Each test gets its own OU holding one user with
+/// a known password, removed afterwards.
 /// </summary>
 [Collection("agent")]
 public class UserAccountTests : IDisposable
 {
     private readonly AgentFixture _fixture;
-    private readonly string _name = "ad1u" + Guid.NewGuid().ToString("N").Substring(0, 8);
+    private readonly string _name = "user" + Guid.NewGuid().ToString("N").Substring(0, 8);
     private readonly string _ouDn;
     private readonly string _userDn;
     private readonly string _dc;

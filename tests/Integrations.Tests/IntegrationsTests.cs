@@ -55,7 +55,7 @@ public sealed class IntegrationsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job1_EachFireMethod_ReachesEverySubscriberOnce_WithBuiltPayload_AndLogsEachAttempt()
+    public async Task EachFireMethod_ReachesEverySubscriberOnce_WithBuiltPayload_AndLogsEachAttempt()
     {
         const string cp = IntegrationEvents.UserChangePassword;
         var a = await AddWebhook(new() { TargetUrl = _rx.Prefix + "a", SendAs = "Authorization: Bearer {token}", Token = "tok-a" }, AllEvents);
@@ -113,7 +113,7 @@ public sealed class IntegrationsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job2_Headers_SendAsModes_EncryptedAndPlainTokens_CustomHeaders_Signing()
+    public async Task Headers_SendAsModes_EncryptedAndPlainTokens_CustomHeaders_Signing()
     {
         const string ev = IntegrationEvents.UserAccountUnlock;
         await AddWebhook(new() { TargetUrl = _rx.Prefix + "bearer", SendAs = "Authorization: Bearer {token}", Token = Encrypt("tok-1") }, ev);
@@ -142,7 +142,7 @@ public sealed class IntegrationsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job3_UnknownOrUnsubscribedSendNothing_FailureIsNotRetried_TimeoutIsRetried_CancellationPropagates()
+    public async Task UnknownOrUnsubscribedSendNothing_FailureIsNotRetried_TimeoutIsRetried_CancellationPropagates()
     {
         await AddWebhook(new() { TargetUrl = _rx.Prefix + "fail" }, IntegrationEvents.UserResetPassword);
         await AddWebhook(new() { TargetUrl = _rx.Prefix + "slow" }, IntegrationEvents.DeleteObject);
