@@ -264,7 +264,7 @@ public class EntityConfiguration : UserControl
 
     private void ReportException(Exception ex, string methodName)
     {
-        EntityExceptionHelper.CommitLog(new ExceptionLogDto { EntityName = EntityDetails.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, SourceName = "EntityConfiguration", MethodName = methodName });
+        EntityExceptionHelper.CommitLog(new ExceptionLogDto { EntityName = EntityDetails.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, SourceName = "EntityConfiguration", MethodName = methodName });
     }
 
     private static Label FieldLabel(string text, int top)

@@ -120,8 +120,7 @@ public static class UtilityHelper
     private static string GetImagesFolderPath()
     {
         var key = RegistryHelper.GetRegData("SOFTWARE\\EVBENIA Portal\\Agent");
-        var path = Path.Combine(key.InstallPath, "Utility") + "\\Resources";
-        return path;
+        return Path.Combine(key.InstallPath, "Utility") + "\\Resources";
     }
 
     private static bool CISComparison(string string1, string string2)

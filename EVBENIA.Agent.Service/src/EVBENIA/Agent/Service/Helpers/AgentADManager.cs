@@ -201,7 +201,7 @@ namespace EVBENIA.Agent.Service.Helpers
             {
                 // Any bind or search error counts as unreachable; the exception is published and
                 // false is returned.
-                ClientPublisher.LogException(new ExceptionLogDto { EntityName = _entityDetails?.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "Configuration", MethodName = "CheckDCConnectivity" });
+                ClientPublisher.LogException(new ExceptionLogDto { EntityName = _entityDetails?.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "Configuration", MethodName = "CheckDCConnectivity" });
             }
 
             return isDcConnected;
@@ -528,8 +528,7 @@ namespace EVBENIA.Agent.Service.Helpers
         /// <returns>The formatted object path</returns>
         protected string FormatObjPath(string szDN, string szServer)
         {
-            var adEntryStr = LDAP + szServer + "/" + szDN;
-            return adEntryStr;
+            return LDAP + szServer + "/" + szDN;
         }
 
         #endregion
@@ -571,9 +570,9 @@ namespace EVBENIA.Agent.Service.Helpers
                 }
                 else
                 {
-                    foreach (object result2 in result.Properties[property])
+                    foreach (object propertyValue in result.Properties[property])
                     {
-                        value = result2.ToString();
+                        value = propertyValue.ToString();
                         break;
                     }
                 }

@@ -48,7 +48,7 @@ namespace EVBENIA.Agent.Service.Helpers
             {
                 // The exceptions thrown above end up here too, so callers never see an exception
                 // and get default(T) on any failure.
-                ClientPublisher.LogException(new ExceptionLogDto { EntityName = requestModel.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientEncryptionHelper", MethodName = "VerifyAndDecrypt" });
+                ClientPublisher.LogException(new ExceptionLogDto { EntityName = requestModel.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientEncryptionHelper", MethodName = "VerifyAndDecrypt" });
             }
 
             return default;

@@ -64,7 +64,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 {
                     // The exception is logged and swallowed, so the portal still gets a reply.
                     // That reply is whatever res held when the failure happened.
-                    ClientPublisher.LogException(new ExceptionLogDto() {EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex,InputParams = "", SourceName = "ClientChannel", MethodName = "Connect" });
+                    ClientPublisher.LogException(new ExceptionLogDto() {EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex,InputParams = "", SourceName = "ClientChannel", MethodName = "Connect" });
                 }
                 // This is reached on success, on a failed lookup and after an exception, so the
                 // portal always gets exactly one reply per Connect request.
@@ -85,7 +85,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 {
                     // EntityName is not set here, unlike most handlers, so the log entry is not
                     // tied to an entity.
-                    ClientPublisher.LogException(new ExceptionLogDto() { ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DisconnectMediator" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DisconnectMediator" });
                 }
             });
 
@@ -105,7 +105,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DisconnectAndRevokeMediator" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DisconnectAndRevokeMediator" });
 
                 }
             });
@@ -123,7 +123,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "VerifyDCCredential" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "VerifyDCCredential" });
                 }
                 return result.ReturnResponse(model.EntityGUID);
             });
@@ -141,7 +141,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "RestartAgentService" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "RestartAgentService" });
                 }
             });
 
@@ -170,7 +170,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CreateADOrganization" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CreateADOrganization" });
                     // Each handler sets its own fixed error code on failure. The portal tells
                     // failures apart by these codes, so keep them unchanged.
                     result.ErrorCode = "20100031";
@@ -197,7 +197,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "AddUser" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "AddUser" });
                     result.ErrorCode = "20100031";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -226,7 +226,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "EndUserAuthenticate" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "EndUserAuthenticate" });
                     result.ErrorCode = "20100191";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -269,7 +269,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "AuthenticateOUAdmin" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "AuthenticateOUAdmin" });
                 }
                 return result.ReturnResponse(model.EntityGUID);
             });
@@ -291,7 +291,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CheckUserExistance" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CheckUserExistance" });
                     result.ErrorCode = "20200043";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -313,7 +313,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateProfile" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateProfile" });
                     result.ErrorCode = "11100081";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -334,7 +334,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetADUserProfileValues" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetADUserProfileValues" });
                     result.ErrorCode = "20200611";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -358,7 +358,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UnlockUser" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UnlockUser" });
                     result.ErrorCode = "20100161";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -378,7 +378,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetUserDetails" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetUserDetails" });
                     result.ErrorCode = "20201191";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -399,7 +399,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateUserPassword" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateUserPassword" });
                     result.ErrorCode = "20100081";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -420,7 +420,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteADObject" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteADObject" });
                     result.ErrorCode = "20100121";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -444,7 +444,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteADObject" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteADObject" });
                     result.ErrorCode = "20100121";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -480,7 +480,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetOUTree" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetOUTree" });
                     result.ErrorCode = "20201221";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -508,7 +508,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetUpnTree" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetUpnTree" });
                     result.ErrorCode = "20201231";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -532,7 +532,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetObjectsTree" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetObjectsTree" });
                     result.ErrorCode = "20201241";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -553,7 +553,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CreateADObject" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CreateADObject" });
                     result.ErrorCode = "11100001";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -575,7 +575,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CreateUpnSuffix" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "CreateUpnSuffix" });
                     result.ErrorCode = "20100131";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -594,7 +594,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "ToggleADUserState" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "ToggleADUserState" });
                     result.ErrorCode = "20201251";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -619,7 +619,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "ChangeADUserPassword" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "ChangeADUserPassword" });
                     result.ErrorCode = "20201261";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -638,7 +638,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteMultipleADObjects" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteMultipleADObjects" });
                     result.ErrorCode = "20201271";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -656,7 +656,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteUpnSuffix" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "DeleteUpnSuffix" });
                     result.ErrorCode = "20201281";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -675,7 +675,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "MoveADObjectToOu" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "MoveADObjectToOu" });
                     result.ErrorCode = "20201291";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -696,7 +696,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetGeneralProfile" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetGeneralProfile" });
                     result.ErrorCode = "20201311";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -715,7 +715,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "RenameADObject" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "RenameADObject" });
                     result.ErrorCode = "11100111";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -734,7 +734,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateGeneralProfile" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateGeneralProfile" });
                     result.ErrorCode = "20201321";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -759,7 +759,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetAccountExpiryDate" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetAccountExpiryDate" });
                     result.ErrorCode = "20201111";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -784,7 +784,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateAccountExpiryDate" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateAccountExpiryDate" });
                     result.ErrorCode = "20201121";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -803,7 +803,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetGroupMembers" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetGroupMembers" });
                     result.ErrorCode = "20201131";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -822,7 +822,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateGroupMembers" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateGroupMembers" });
                     result.ErrorCode = "20201141";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -841,7 +841,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetGroupAdmin" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetGroupAdmin" });
                     result.ErrorCode = "20201151";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -860,7 +860,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateGroupAdmin" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateGroupAdmin" });
                     result.ErrorCode = "20201161";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -879,7 +879,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetObjectMemberOf" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetObjectMemberOf" });
                     result.ErrorCode = "20201171";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -898,7 +898,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateObjectMemberOf" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateObjectMemberOf" });
                     result.ErrorCode = "20201181";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -917,7 +917,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetObjectDetails" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "GetObjectDetails" });
                     // This error code is the same one GetUserDetails uses, so the portal cannot
                     // tell those two failures apart by code alone.
                     result.ErrorCode = "20201191";
@@ -938,7 +938,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateObjectDetails" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "UpdateObjectDetails" });
                     result.ErrorCode = "20201211";
                 }
                 return result.ReturnResponse(model.EntityGUID);
@@ -956,7 +956,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "IsClientConnected" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "IsClientConnected" });
                 }
                 return result.ReturnResponse(model.EntityGUID);
             });
@@ -975,7 +975,7 @@ namespace EVBENIA.Agent.Service.HubClients
                 }
                 catch (Exception ex)
                 {
-                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExpceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "SetEntityIsMaster" });
+                    ClientPublisher.LogException(new ExceptionLogDto() { EntityName = model.EntityName, ExceptionMsg = ex.Message, ExceptionObj = ex, InputParams = "", SourceName = "ClientChannel", MethodName = "SetEntityIsMaster" });
                 }
             });
         }

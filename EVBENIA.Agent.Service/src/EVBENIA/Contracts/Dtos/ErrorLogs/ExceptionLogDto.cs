@@ -8,8 +8,8 @@ public class ExceptionLogDto
     public string ExceptionMsg { get; set; }
     // Exceptions do not serialize; the hub gets the message and this text of the whole exception.
     [JsonIgnore]
-    public Exception ExpceptionObj { get; set; }
-    public string ExceptionDetails => ExpceptionObj?.ToString();
+    public Exception ExceptionObj { get; set; }
+    public string ExceptionDetails => ExceptionObj?.ToString();
     public string InputParams { get; set; }
     public string SourceName { get; set; }
     public string MethodName { get; set; }
