@@ -154,7 +154,6 @@ namespace EVBENIA.Agent.Service.Helpers
                     _adServer = null;
                     continue;
                 }
-                _adServer = server;
                 break;
             }
         }
